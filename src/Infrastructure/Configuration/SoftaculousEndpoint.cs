@@ -23,7 +23,7 @@ public sealed class SoftaculousEndpoint
     private static readonly Uri ApiAddress = new UriBuilder(
         Uri.UriSchemeHttps,
         "www.softaculous.com",
-        port: 443).Uri;
+        portNumber: 443).Uri;
 
     /// <summary>
     /// The credentials stay private: only CredentialFields hands them out, and ToString masks them.
