@@ -30,19 +30,22 @@ public sealed class PluginHttp(TimeProvider time)
                 throw new PluginHttpException(PluginHttpFault.ResponseTooLarge);
             }
 
-            await using Stream body = await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
-            var buffer = new byte[maxBytes + 1];
-            int length = 0;
+            // Read in chunks, never asking for more than one byte past the bound.
+            await using Stream stream = await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
+            using var body = new MemoryStream();
+            var chunk = new byte[81920];
             int read;
-            while (length < buffer.Length
-                   && (read = await body.ReadAsync(buffer.AsMemory(length), token).ConfigureAwait(false)) > 0)
+            while ((read = await stream.ReadAsync(
+                       chunk.AsMemory(0, (int)Math.Min(chunk.Length, maxBytes + 1L - body.Length)), token).ConfigureAwait(false)) > 0)
             {
-                length += read;
+                body.Write(chunk, 0, read);
+                if (body.Length > maxBytes)
+                {
+                    throw new PluginHttpException(PluginHttpFault.ResponseTooLarge);
+                }
             }
 
-            return length > maxBytes
-                ? throw new PluginHttpException(PluginHttpFault.ResponseTooLarge)
-                : buffer[..length];
+            return body.ToArray();
         });
 
     /// <summary>Refuses a response whose final request did not go to the expected scheme, host and port.</summary>
