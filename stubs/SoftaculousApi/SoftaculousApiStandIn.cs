@@ -60,9 +60,10 @@ public sealed class SoftaculousApiStandIn(string user, string password, TimeProv
     {
         int start = int.TryParse(form.GetValueOrDefault("start"), out int first) ? Math.Max(first, 0) : 0;
         int length = int.TryParse(form.GetValueOrDefault("len"), out int count) ? Math.Max(count, 0) : int.MaxValue;
+        string? ip = form.GetValueOrDefault("ips");
         var listed = new JsonObject();
         foreach (Licence licence in _licences
-                     .Where(licence => !form.TryGetValue("ips", out string? ip) || licence.Ip == ip)
+                     .Where(licence => ip is null || licence.Ip == ip)
                      .Skip(start)
                      .Take(length))
         {
