@@ -30,7 +30,7 @@ while (Console.ReadLine() is { } line)
         switch (words)
         {
             case ["products"]:
-                foreach (SoftaculousProduct product in SoftaculousProducts.All)
+                foreach (SoftaculousProduct product in plugin.Products)
                 {
                     Console.WriteLine($"{product.Id}: {product.Name}");
                 }

@@ -33,6 +33,9 @@ public sealed class SoftaculousPlugin
             : null;
     }
 
+    /// <summary>The products the plugin sells.</summary>
+    public IReadOnlyList<SoftaculousProduct> Products => SoftaculousProducts.All;
+
     /// <summary>Issues, or reuses, the licence for the service the context describes.</summary>
     public Task<ValueResult<LicenceDetails, PanelRefusalReason>> IssueAsync(LicenceIssueContext context, CancellationToken ct) =>
         _api is null ? Task.FromResult(Unconfigured()) : _issue.IssueAsync(_api, context, Today, ct);

@@ -69,6 +69,21 @@ public sealed class SoftaculousPluginTests
     }
 
     [Fact]
+    public async Task Each_listed_product_is_issued_as_itself()
+    {
+        SoftaculousPlugin plugin = Plugin();
+
+        foreach (var (product, address) in plugin.Products.Zip(["203.0.113.1", "203.0.113.2"]))
+        {
+            var issued = await plugin.IssueAsync(
+                new LicenceIssueContext(product.Id, "svc-1", new(LicenceBindingKind.IpAddress, address)), CancellationToken.None);
+            Assert.Equal(product.Id, issued.Value!.ProductId);
+        }
+
+        Assert.Equal(["dedicated", "vps"], plugin.Products.Select(product => product.Id));
+    }
+
+    [Fact]
     public async Task Test_connection_accepts_the_account_and_refuses_a_wrong_password()
     {
         Assert.Equal(PanelActionResult.Done(), await Plugin().TestConnectionAsync(CancellationToken.None));
