@@ -31,9 +31,9 @@ public sealed class SoftaculousDomainRulesTests
     }
 
     [Theory]
-    [InlineData(true, 0, LicenceStatus.Active)]
-    [InlineData(false, 0, LicenceStatus.Cancelled)]
-    [InlineData(true, -1, LicenceStatus.Expired)]
+    [InlineData(true, 1, LicenceStatus.Active)]
+    [InlineData(false, 1, LicenceStatus.Cancelled)]
+    [InlineData(true, 0, LicenceStatus.Expired)]
     public void The_status_comes_from_the_expiry_date_before_the_active_flag(bool active, int expiresInDays, LicenceStatus status)
     {
         Assert.Equal(status, SoftaculousLicenceMapper.ToDetails(Licence("1", active: active, expiresInDays: expiresInDays), Today, "vps").Status);

@@ -29,10 +29,10 @@ public sealed record SoftaculousLicence(
 {
     /// <summary>
     /// Whether Softaculous will activate with this licence today: the licence must be flagged
-    /// active and its expiry date must not be past.
+    /// active and its expiry day must not have come.
     /// </summary>
     public bool IsLive(DateOnly today) => Active && !IsExpired(today);
 
-    /// <summary>Whether the expiry date is already past. A licence with no expiry date never lapses.</summary>
-    public bool IsExpired(DateOnly today) => ExpiresOn is { } on && on < today;
+    /// <summary>Whether the expiry day has come. A licence with no expiry date never lapses.</summary>
+    public bool IsExpired(DateOnly today) => ExpiresOn is { } on && on <= today;
 }

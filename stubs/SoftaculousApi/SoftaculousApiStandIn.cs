@@ -165,6 +165,6 @@ public sealed class SoftaculousApiStandIn(string user, string password, TimeProv
         public DateOnly Expires { get; } = expires;
         public string Notes { get; } = notes;
 
-        public bool IsLive(DateOnly today) => Active && Expires >= today;
+        public bool IsLive(DateOnly today) => Active && Expires > today;
     }
 }
