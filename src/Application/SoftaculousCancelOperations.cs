@@ -8,13 +8,13 @@ using Microsoft.Extensions.Logging;
 namespace Renrelia.Hostpanel.Plugins.Softaculous.Application;
 
 /// <summary>
-/// Cancelling a Softaculous licence through the External API (SPEC §12).
+/// Cancelling a Softaculous licence through the External API.
 ///
-/// The licence is found through <c>view_licenses</c> (SPEC §12.3) and it is
+/// The licence is found through <c>view_licenses</c> and it is
 /// cancelled by the address it is bound to rather than by its identifier,
-/// because <c>licenseCancel.cgi</c> names the licence by that address
-/// (SPEC §12.5). Only a licence that is still live is cancelled: a licence
-/// the customer paid for and no longer holds cancels nothing (SPEC §12.1).
+/// because <c>licenseCancel.cgi</c> names the licence by that address.
+/// Only a licence that is still live is cancelled: a licence
+/// the customer paid for and no longer holds cancels nothing.
 /// </summary>
 internal sealed class SoftaculousCancelOperations
 {
@@ -36,7 +36,7 @@ internal sealed class SoftaculousCancelOperations
     /// <param name="api">The API client.</param>
     /// <param name="licenceId">
     /// The value the panel opaquely stored as <c>ProvisioningRef</c> from an
-    /// earlier successful issue call (SPEC §11.8).
+    /// earlier successful issue call.
     /// </param>
     /// <param name="today">The local date used to decide whether the licence is live.</param>
     /// <param name="ct">Cancellation token.</param>

@@ -10,14 +10,14 @@ using Microsoft.Extensions.Logging;
 namespace Renrelia.Hostpanel.Plugins.Softaculous.Application;
 
 /// <summary>
-/// Obtaining and materialising a Softaculous licence (SPEC §11.2 and §11.4),
-/// and changing the address one is bound to (SPEC §14).
+/// Obtaining and materialising a Softaculous licence,
+/// and changing the address one is bound to.
 ///
 /// A licence is found before one is bought: <c>buy_license.cgi</c> for a
 /// product and address this license already carries is refused with
-/// <c>ALREADY_OWNED</c> (SPEC §11.2), which is what a retry or a second
+/// <c>ALREADY_OWNED</c>, which is what a retry or a second
 /// service on the same address would hit. There is no "not yours" signal
-/// from this API (SPEC §11.2), so a refusal is resolved by looking the
+/// from this API, so a refusal is resolved by looking the
 /// licence up again rather than by reading a reason out of the response.
 /// </summary>
 internal sealed class SoftaculousIssueOperations
@@ -51,7 +51,7 @@ internal sealed class SoftaculousIssueOperations
     {
         if (!TryReadIpv4(context.Binding, out string ip))
         {
-            // The descriptor binds Softaculous to an IP address (SPEC §11.1);
+            // The descriptor binds Softaculous to an IP address;
             // a binding of any other kind is refused rather than sent anywhere.
             return Refuse(PanelRefusalReason.BindingUnsupported);
         }
@@ -119,7 +119,7 @@ internal sealed class SoftaculousIssueOperations
                 SoftaculousLicenceMapper.ToDetails(obtained, today, product.Id));
         }
 
-        // A call that succeeded and produces nothing is not a state SPEC 16.7
+        // A call that succeeded and produces nothing is not a state the API
         // leaves room for, so it is reported rather than recorded as done.
         if (bought.Succeeded)
         {
@@ -142,7 +142,7 @@ internal sealed class SoftaculousIssueOperations
 
     /// <summary>
     /// Changes the address the licence is bound to, never the other license
-    /// properties (SPEC §14.1 and §14.2).
+    /// properties.
     /// </summary>
     /// <param name="api">The API client.</param>
     /// <param name="context">The current binding and the entity being rebound.</param>
@@ -161,7 +161,7 @@ internal sealed class SoftaculousIssueOperations
         }
 
         // The identifier comes from a successful issue call and is stored as
-        // an opaque string (SPEC §11.8); a blank one names no licence.
+        // an opaque string; a blank one names no licence.
         string licenceId = context.Service.ProvisioningRef;
 
         if (string.IsNullOrWhiteSpace(licenceId))
@@ -183,8 +183,8 @@ internal sealed class SoftaculousIssueOperations
 
         if (existing.Count == 0)
         {
-            // NOT_FOUND for a service that never reached an issued state
-            // (SPEC 16.7): there is nothing to change yet.
+            // NOT_FOUND for a service that never reached an issued state:
+            // there is nothing to change yet.
             return ValueResult<LicenceDetails, PanelRefusalReason>.NotFound();
         }
 
@@ -220,7 +220,7 @@ internal sealed class SoftaculousIssueOperations
         ip = string.Empty;
 
         // A value that does not read back as the same canonical IPv4 binding
-        // is neither transmitted nor stored as one (SPEC §11.1), so it is
+        // is neither transmitted nor stored as one, so it is
         // refused rather than stripped.
         if (binding.Kind != LicenceBindingKind.IpAddress
             || !LicenceBinding.TryParse(binding.Value, out LicenceBinding? canonical)
@@ -253,7 +253,7 @@ internal sealed class SoftaculousIssueOperations
         string notes,
         DateOnly today)
     {
-        // The identity rule of SPEC §11.2 decides which live licence belongs
+        // The identity rule of BelongsTo decides which live licence belongs
         // to this service. One that does not belong is never returned; the
         // address is refused as a conflict instead of buying a duplicate.
         SoftaculousLicence? mine = live.FirstOrDefault(

@@ -10,11 +10,11 @@ namespace Renrelia.Hostpanel.Plugins.Softaculous.Application;
 /// <summary>
 /// The translation between a Softaculous license record and the panel
 /// licence entity, and the identity rule that decides whether one belongs to
-/// a service (SPEC §11.2, §11.4 and §16.3).
+/// a service.
 ///
 /// A Softaculous record is checked before it is returned rather than
 /// trusted: a record that is not bound to an IP address, or that names no
-/// known product, is refused (SPEC §16.2). The license key is never read
+/// known product, is refused. The license key is never read
 /// into any of this.
 /// </summary>
 internal static class SoftaculousLicenceMapper
@@ -28,8 +28,8 @@ internal static class SoftaculousLicenceMapper
     /// <param name="today">The local date that separates a live licence from a lapsed one.</param>
     /// <param name="fallbackProductId">
     /// The descriptor product identifier, used when the record does not name
-    /// its product. A licence without a server type is still returned
-    /// (SPEC §16.3), so its product cannot be inferred from one.
+    /// its product. A licence without a server type is still returned,
+    /// so its product cannot be inferred from one.
     /// </param>
     /// <returns>The entity the panel validates and records.</returns>
     /// <exception cref="ArgumentNullException">When <paramref name="licence"/> is <see langword="null"/>.</exception>
@@ -75,8 +75,7 @@ internal static class SoftaculousLicenceMapper
     }
 
     /// <summary>
-    /// Indicates whether a licence is bound to the binding a service uses now
-    /// (SPEC §11.2).
+    /// Indicates whether a licence is bound to the binding a service uses now.
     /// </summary>
     /// <param name="licence">The licence record.</param>
     /// <param name="binding">The service's current binding.</param>
@@ -95,7 +94,7 @@ internal static class SoftaculousLicenceMapper
     /// <summary>
     /// Indicates whether a licence belongs to the service for its product and
     /// its note, which is how a licence is found again without a second id
-    /// being stored (SPEC §11.2).
+    /// being stored.
     /// </summary>
     /// <param name="licence">The licence record.</param>
     /// <param name="product">The descriptor product the service orders.</param>
@@ -125,8 +124,7 @@ internal static class SoftaculousLicenceMapper
     /// Reports a rejection the reason of which is not known as
     /// <see cref="PanelRefusalReason.UnexpectedResponse"/>, unless the
     /// Softaculous service named an operator credential being refused, in
-    /// which case the operator's license key is what needs to be replaced
-    /// (SPEC §16.1).
+    /// which case the operator's license key is what needs to be replaced.
     /// </summary>
     /// <param name="failure">The refusal the result reports, when the call produced one.</param>
     /// <returns>The domain reason.</returns>

@@ -3,8 +3,7 @@ using Renrelia.Hostpanel.Plugins.Softaculous.Domain.Enums;
 namespace Renrelia.Hostpanel.Plugins.Softaculous.Domain;
 
 /// <summary>
-/// Outcome and value of a single call against the Softaculous External API
-/// (SPEC §2 and SPEC §16.1).
+/// Outcome and value of a single call against the Softaculous External API.
 ///
 /// A call either succeeds with a value, or it does not; it never does both,
 /// and it never throws across this member for a failure the Softaculous
@@ -13,9 +12,9 @@ namespace Renrelia.Hostpanel.Plugins.Softaculous.Domain;
 /// caught at the call site. Transport failures are outside this result
 /// entirely: a connection that cannot be opened, a timeout, or a response
 /// that is absent, is not a result of a call. <c>success</c> inside a
-/// <c>result</c> object is never a success indicator by itself (SPEC §3),
+/// <c>result</c> object is never a success indicator by itself,
 /// and null inside a result object is always data and never an error
-/// (SPEC §16.2), so neither appears here as a value the caller is expected
+/// so neither appears here as a value the caller is expected
 /// to test.
 /// </summary>
 /// <typeparam name="TValue">The named payload the call produces.</typeparam>

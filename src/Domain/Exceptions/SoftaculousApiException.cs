@@ -5,7 +5,7 @@ namespace Renrelia.Hostpanel.Plugins.Softaculous.Domain.Exceptions;
 
 /// <summary>
 /// A contract rejection or an undocumented response from the Softaculous
-/// External API (SPEC §2 and SPEC §16.2).
+/// External API.
 ///
 /// A call the Softaculous service reports as not successful is not an
 /// exception: it is a result, and it reaches the caller as an absent service
