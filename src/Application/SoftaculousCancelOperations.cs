@@ -10,9 +10,9 @@ namespace Renrelia.Hostpanel.Plugins.Softaculous.Application;
 /// <summary>
 /// Cancelling a Softaculous licence through the External API.
 ///
-/// The licence is found through <c>view_licenses</c> and it is
+/// The licence is found through the licence listing and it is
 /// cancelled by the address it is bound to rather than by its identifier,
-/// because <c>licenseCancel.cgi</c> names the licence by that address.
+/// because <c>softaculous_cancel</c> names the licence by that address.
 /// Only a licence that is still live is cancelled: a licence
 /// the customer paid for and no longer holds cancels nothing.
 /// </summary>

@@ -13,7 +13,7 @@ namespace Renrelia.Hostpanel.Plugins.Softaculous.Application;
 /// Obtaining and materialising a Softaculous licence,
 /// and changing the address one is bound to.
 ///
-/// A licence is found before one is bought: <c>buy_license.cgi</c> for a
+/// A licence is found before one is bought: <c>softaculous_buy</c> for a
 /// product and address this license already carries is refused with
 /// <c>ALREADY_OWNED</c>, which is what a retry or a second
 /// service on the same address would hit. There is no "not yours" signal

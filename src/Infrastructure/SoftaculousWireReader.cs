@@ -51,7 +51,7 @@ internal static class SoftaculousWireReader
     }
 
     /// <summary>
-    /// The licences of an answer to <c>show_licenses</c>. Softaculous returns them as a map keyed
+    /// The licences of an answer to the <c>softaculous</c> listing. Softaculous returns them as a map keyed
     /// by licence id on the common path but as a list when there is exactly one. A licence that no
     /// longer reports what it is or where it runs cannot be matched to anything, so the whole
     /// inventory is refused rather than part of it being silently dropped.

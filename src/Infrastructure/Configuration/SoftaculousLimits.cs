@@ -12,7 +12,7 @@ namespace Renrelia.Hostpanel.Plugins.Softaculous.Infrastructure.Configuration;
 /// Largest answer accepted.
 /// </param>
 /// <param name="PageSize">
-/// Licences asked for per <c>show_licenses</c> request.
+/// Licences asked for per <c>softaculous</c> listing request.
 /// </param>
 /// <param name="MaxPages">
 /// Pages followed before the inventory is refused as runaway rather than trusted as partial.
