@@ -155,7 +155,7 @@ internal sealed class SoftaculousIssueOperations
         DateOnly today,
         CancellationToken ct)
     {
-        if (!TryReadIpv4(context.Binding, out string ip))
+        if (!TryReadIpv4(context.Binding, out _))
         {
             return Refuse(PanelRefusalReason.BindingUnsupported);
         }

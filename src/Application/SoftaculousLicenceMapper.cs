@@ -1,4 +1,3 @@
-using System.Net.Sockets;
 using Hostpanel.Sdk.Plugins.Enums;
 using Hostpanel.Sdk.Plugins.Licences;
 using Renrelia.Hostpanel.Plugins.Softaculous.Domain;

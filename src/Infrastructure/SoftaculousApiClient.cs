@@ -1,15 +1,10 @@
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text.Json;
-using Hostpanel.Sdk.Plugins.Http;
 using Renrelia.Hostpanel.Plugins.Softaculous.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.Softaculous.Domain;
 using Renrelia.Hostpanel.Plugins.Softaculous.Domain.Enums;
 using Renrelia.Hostpanel.Plugins.Softaculous.Domain.Exceptions;
 using Renrelia.Hostpanel.Plugins.Softaculous.Infrastructure.Configuration;
 using Microsoft.Extensions.Logging;
-using SdkError = Hostpanel.Sdk.Plugins.Http.PluginHttpException;
-using SdkErrorKind = Hostpanel.Sdk.Plugins.Enums.PluginHttpFault;
 
 namespace Renrelia.Hostpanel.Plugins.Softaculous.Infrastructure;
 

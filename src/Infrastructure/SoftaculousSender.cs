@@ -106,9 +106,8 @@ internal sealed class SoftaculousSender
     /// </summary>
     private void RequireApiAnswer(SoftaculousCall call, HttpResponseMessage response)
     {
-        var code = response.StatusCode;
         // The whole 3xx range is refused, 304 included.
-        if ((int)code is >= 300 and < 400)
+        if ((int)response.StatusCode is >= 300 and < 400)
         {
             throw new SoftaculousApiException(
                 SoftaculousFailureKind.Unexpected, call.Operation, response.StatusCode,
